@@ -1,0 +1,3 @@
+namespace RalnoVex.Core.Services;
+
+public enum RestoreFit { Newer, Missing, Same, Older, NoDevice, Incompatible }

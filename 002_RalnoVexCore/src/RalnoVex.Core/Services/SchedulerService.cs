@@ -1,0 +1,3 @@
+namespace RalnoVex.Core.Services;
+
+public enum ScheduleFrequency { Off, Daily, Weekly, Monthly }
