@@ -13,7 +13,7 @@ public sealed class SchedulerService(ElevationClient elev, IHistoryStore history
 
     public async Task<OperationResult> ApplyAsync(AppSettings s)
     {
-        var op = s.Schedule != BackupSchedule.Off
+        var op = s.Schedule != ScheduleFrequency.Off
             ? new ElevatedOp { Kind = "schedule-set", Target = $"{s.Schedule}|{s.ScheduleTime}|{s.ScheduleDay}", Label = "schedule" }
             : new ElevatedOp { Kind = "schedule-remove", Label = "schedule" };
 

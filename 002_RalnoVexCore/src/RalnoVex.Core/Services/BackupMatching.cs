@@ -17,7 +17,7 @@ public sealed class RestoreItem
     /// <summary>Version of the package already installed on this machine, if any.</summary>
     public string InstalledVersion { get; set; } = "";
     public bool SelectedByDefault =>
-        Fit is RestoreFit.LikelyFits or RestoreFit.ManualReview;
+        Fit is RestoreFit.Missing or RestoreFit.Newer;
 }
 
 /// <summary>An opened, verified and matched restore session.</summary>

@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Text.Json;
+using RalnoVex.Core.Models;
 
 namespace RalnoVex.Core.Services;
 

@@ -53,19 +53,19 @@ public static class CleanupAnalyzer
                 // version in the store the device stays covered (Guarded); with nothing newer,
                 // removal takes the device with it (Dangerous).
                 cand.UsageKey = "clean.usage.disconnected";
-                cand.Risk = newer != null ? CleanupRisk.Guarded : CleanupRisk.Dangerous;
+                cand.Risk = newer != null ? CleanupRisk.Medium : CleanupRisk.High;
                 cand.ReasonKey = newer != null ? "clean.reason.disconnected.newer" : "clean.reason.disconnected.only";
             }
             else if (newer != null)
             {
                 cand.UsageKey = "clean.usage.none";
-                cand.Risk = critical ? CleanupRisk.Guarded : CleanupRisk.Safe;
+                cand.Risk = critical ? CleanupRisk.Medium : CleanupRisk.Low;
                 cand.ReasonKey = critical ? "clean.reason.older.critical" : "clean.reason.older";
             }
             else
             {
                 cand.UsageKey = "clean.usage.none";
-                cand.Risk = critical ? CleanupRisk.Dangerous : CleanupRisk.Guarded;
+                cand.Risk = critical ? CleanupRisk.High : CleanupRisk.Medium;
                 cand.ReasonKey = "clean.reason.unused.only";
             }
             list.Add(cand);

@@ -14,8 +14,8 @@ public sealed class DriverStoreManager : IDriverStoreManager
         _store = store; _elev = elev; _history = history;
     }
 
-    public async Task<List<(DriverPackage Package, OpResult Result)>> DeleteAsync(
-        IReadOnlyList<DriverPackage> packages, IProgress<(int Done, int Total, string Current)>? progress = null,
+    public async Task<List<(DriverPackage Pkg, OpResult Result)>> DeleteAsync(
+        IReadOnlyList<DriverPackage> packages, IProgress<(int done, int total, string current)>? progress = null,
         CancellationToken ct = default)
     {
         // Re-enumerate just before deleting so we never act on a stale list, and drop anything

@@ -3,15 +3,6 @@ using RalnoVex.Core.Models;
 
 namespace RalnoVex.Core.Services;
 
-public interface IInventoryService
-{
-    Task<Inventory> ScanAsync(IProgress<string>? progress = null, CancellationToken ct = default);
-    Inventory? LoadCached();
-    Inventory? Current { get; }
-    bool CurrentIsFromCache { get; }
-    event EventHandler? Changed;
-}
-
 public sealed class InventoryService : IInventoryService
 {
     private readonly IHardwareDetectionService _hw;
@@ -38,7 +29,7 @@ public sealed class InventoryService : IInventoryService
         inv.System = await Task.Run(_sys.Read, ct);
 
         progress?.Report("scan.step.devices");
-        Task<List<DeviceInfo>> devTask = Task.Run(() => _hw.Enumerate(all: true, ct: ct), ct);
+        Task<List<DeviceInfo>> devTask = Task.Run(() => _hw.Enumerate(includeDisconnected: true, ct: ct), ct);
         progress?.Report("scan.step.store");
         Task<List<DriverPackage>> storeTask = _store.EnumerateAsync(ct: ct);
 

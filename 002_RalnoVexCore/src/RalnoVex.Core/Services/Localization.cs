@@ -6,8 +6,8 @@ namespace RalnoVex.Core.Services;
 
 public sealed class Loc : INotifyPropertyChanged
 {
-    public static Loc Instance { get; } = new();
     public static readonly string[] Languages = { "nl", "en", "de" };
+    public static Loc Instance { get; } = new();
 
     private readonly Dictionary<string, Dictionary<string, string>> _tables = new();
     private Dictionary<string, string> _active = new();

@@ -283,8 +283,8 @@ public sealed class UpdateEngine : IUpdateEngine
                         Title = inf.Models.TryGetValue(id, out string? m) ? m : Path.GetFileName(inf.Path),
                         Source = source,
                         Confidence = precise && (newer || !d.HasDriver)
-                            ? (source == UpdateSourceKind.UpdateCatalog ? UpdateConfidence.Likely : UpdateConfidence.Strong)
-                            : UpdateConfidence.Possible,
+                            ? UpdateConfidence.Certified
+                            : UpdateConfidence.CompatibleLocal,
                         MatchedId = id, MatchedByHardwareId = precise,
                         ForMissingDriver = d.IsMissingDriver,
                         InfPath = source == UpdateSourceKind.DriverStore ? Path.Combine(Path.GetDirectoryName(inf.Path)!, Path.GetFileName(inf.Path)) : inf.Path,

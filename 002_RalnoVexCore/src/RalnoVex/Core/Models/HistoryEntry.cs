@@ -5,7 +5,7 @@ public enum HistoryKind { Scan, DriverInstall, DriverRemove, Restore, Backup, Bo
 public sealed record HistoryEntry(
     long Id,
     DateTime Time,
-    HistoryKind Kind,
+    Services.HistoryKind Kind,
     bool Success,
     string Device,
     string OldVersion,

@@ -37,7 +37,7 @@ public sealed class BackupService : IBackupService
     }
 
     public async Task<BackupRunResult> CreateAsync(Inventory inv, BackupMode mode, IReadOnlyList<DriverPackage> packages,
-        string destinationRoot, bool zip, IProgress<(string Step, int Done, int Total)>? progress = null,
+        string destinationRoot, bool zip, IProgress<(string, int, int)>? progress = null,
         CancellationToken ct = default, bool elevatedAlready = false)
     {
         if (packages.Count == 0)
