@@ -33,9 +33,9 @@ public sealed partial class RescueViewModel : PageViewModel
 
     private static readonly DeviceCategory[] RescueCats =
     {
-        DeviceCategory.Network, DeviceCategory.Wifi, DeviceCategory.Bluetooth,
+        DeviceCategory.Network, DeviceCategory.WiFi, DeviceCategory.Bluetooth,
         DeviceCategory.Display, DeviceCategory.Audio, DeviceCategory.Chipset,
-        DeviceCategory.Storage, DeviceCategory.Camera, DeviceCategory.Other,
+        DeviceCategory.StorageController, DeviceCategory.Camera, DeviceCategory.Other,
     };
 
     public RescueViewModel(AppState state, IInventoryService inv, IRescueService rescue,
@@ -70,8 +70,8 @@ public sealed partial class RescueViewModel : PageViewModel
                      .Select(d => d.InfPath).Distinct(StringComparer.OrdinalIgnoreCase).Count();
             Categories.Add(new Choice<DeviceCategory>(
                 c, Loc.T("cat." + c),
-                enabled: c is not (DeviceCategory.OsDefault or DeviceCategory.Unknown) && n > 0,
-                subtitle: Loc.F("bk.cat.sub", n)));
+                isChecked: c is not (DeviceCategory.System or DeviceCategory.Other) && n > 0,
+                sub: Loc.F("bk.cat.sub", n)));
         }
     }
 

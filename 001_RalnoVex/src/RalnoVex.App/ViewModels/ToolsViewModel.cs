@@ -55,8 +55,8 @@ public sealed partial class ToolsViewModel : PageViewModel
         ProblemRows.Clear();
         SystemRows.Clear();
         Snapshots.Clear();
-        foreach (var s in _snap.List())
-            Snapshots.Add(new SnapshotRow(s));
+        foreach (var snap in _snap.List())
+            Snapshots.Add(new SnapshotRow(snap));
 
         var inv = _inv.Current;
         if (inv == null)
@@ -149,7 +149,7 @@ public sealed partial class ToolsViewModel : PageViewModel
     {
         if (row == null) return;
         if (!Dialog.Confirm(Loc.T("snap.delete"), Loc.T("snap.delete.confirm"),
-                Loc.T("common.delete"), dangerous: true))
+                Loc.T("common.delete"), danger: true))
             return;
         _snap.Delete(row.S.Path);
         Load();

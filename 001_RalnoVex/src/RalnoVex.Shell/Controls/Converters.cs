@@ -77,19 +77,19 @@ public sealed class StatusBrush : IValueConverter
         {
             DeviceHealth h => h switch
             {
-                DeviceHealth.Ok => "Good",
-                DeviceHealth.Warning => "Info",
-                DeviceHealth.Problem => "Warn",
-                DeviceHealth.Disabled => "Bad",
+                DeviceHealth.Good => "Good",
+                DeviceHealth.UpdateAvailable => "Info",
+                DeviceHealth.Attention => "Warn",
+                DeviceHealth.Problem => "Bad",
                 _ => "Text3"
             },
-            UpdateConfidence u => u switch { UpdateConfidence.Safe => "Good", UpdateConfidence.Uncertain => "Info", _ => "Warn" },
-            CleanupRisk r => r switch { CleanupRisk.Safe => "Good", CleanupRisk.Caution => "Warn", _ => "Bad" },
+            UpdateConfidence u => u switch { UpdateConfidence.Verified or UpdateConfidence.Certified => "Good", UpdateConfidence.CompatibleLocal => "Info", _ => "Warn" },
+            CleanupRisk r => r switch { CleanupRisk.Low => "Good", CleanupRisk.Medium => "Warn", _ => "Bad" },
             RestoreFit r => r switch
             {
-                RestoreFit.Excellent or RestoreFit.PerfectFamily => "Good",
-                RestoreFit.FamilyMatch or RestoreFit.Similar => "Info",
-                RestoreFit.Siginificant => "Warn",
+                RestoreFit.Missing or RestoreFit.Newer => "Good",
+                RestoreFit.Same or RestoreFit.NoDevice => "Info",
+                RestoreFit.Older => "Warn",
                 _ => "Bad"
             },
             bool b => b ? "Good" : "Bad",

@@ -105,11 +105,11 @@ public sealed partial class BackupViewModel : PageViewModel
         if (inv == null) return Array.Empty<DriverPackage>();
         return Mode switch
         {
-            BackupMode.All => _backup.SelectPackages(inv, BackupMode.All, null, null),
-            BackupMode.ActiveOnly => _backup.SelectPackages(inv, BackupMode.ActiveOnly, null, null),
+            BackupMode.Full => _backup.SelectPackages(inv, BackupMode.Full, null, null),
+            BackupMode.Critical => _backup.SelectPackages(inv, BackupMode.Critical, null, null),
             _ => SelectByPackage
                     ? Packages.Where(p => p.IsChecked).Select(p => p.Value).ToList()
-                    : _backup.SelectPackages(inv, BackupMode.ByCategory, null,
+                    : _backup.SelectPackages(inv, BackupMode.Selective, null,
                                              Categories.Where(c => c.IsChecked).Select(c => c.Value)),
         };
     }
@@ -204,7 +204,7 @@ public sealed partial class BackupViewModel : PageViewModel
                     "✗ " + p.OriginalName + ": " + p.ExportMessage));
             Dialog.Info(Loc.T("bk.done.title"),
                         Loc.T(r.Message) + "\n\n" + ResultText + (pruned.Count > 0 ? "\n\n" + Loc.F("bk.retention", pruned.Count) : ""),
-                        failures, ok: true);
+                        failures, success: true);
         }
         else
         {
@@ -240,7 +240,7 @@ public sealed partial class BackupViewModel : PageViewModel
         Dialog.Info(Loc.T("bk.verify.title"),
                     rep.Ok ? Loc.F("bk.verify.ok", rep.FilesChecked)
                            : Loc.F("bk.verify.bad", rep.Missing.Count, rep.Mismatched.Count, rep.Error),
-                    detail.Length > 0 ? detail : null, ok: rep.Ok);
+                    detail.Length > 0 ? detail : null, success: rep.Ok);
     }
 
     [RelayCommand]

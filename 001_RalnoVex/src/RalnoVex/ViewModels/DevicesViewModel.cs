@@ -44,10 +44,10 @@ public sealed class DeviceRow
             : d.IsMissingDriver ? Loc.T("dev.status.missing")
             : h switch
             {
-                DeviceHealth.Current => Loc.F("dev.status.good", FriendlyKind(d)),
+                DeviceHealth.Good => Loc.F("dev.status.good", FriendlyKind(d)),
                 DeviceHealth.UpdateAvailable => Loc.T("dev.status.update"),
-                DeviceHealth.Disabled => d.IsDisabled ? Loc.T("dev.status.disabled") : Loc.T("dev.status.attention"),
-                DeviceHealth.AttentionRequired => Loc.T("dev.status.problem"),
+                DeviceHealth.Attention => d.IsDisabled ? Loc.T("dev.status.disabled") : Loc.T("dev.status.attention"),
+                DeviceHealth.Problem => Loc.T("dev.status.problem"),
                 _ => Loc.T("dev.status.unknown"),
             };
     }
@@ -55,8 +55,8 @@ public sealed class DeviceRow
     public static string SourceKey(UpdateSourceKind k) => k switch
     {
         UpdateSourceKind.WindowsUpdate => "wu",
-        UpdateSourceKind.MicrosoftCatalog => "catalog",
-        UpdateSourceKind.MicrosoftStore => "store",
+        UpdateSourceKind.UpdateCatalog => "catalog",
+        UpdateSourceKind.DriverStore => "store",
         _ => "repo"
     };
 
@@ -141,7 +141,7 @@ public sealed partial class DevicesViewModel : PageViewModel
         var d = r.D;
         var byFilter = Filter switch
         {
-            "problems" => d.IsPresent && (r.Health is DeviceHealth.AttentionRequired or DeviceHealth.Disabled || d.IsMissingDriver),
+            "problems" => d.IsPresent && (r.Health is DeviceHealth.Problem or DeviceHealth.Attention || d.IsMissingDriver),
             "updates" => r.Update is not null,
             "thirdparty" => d.IsPresent && d.IsThirdParty,
             "disconnected" => !d.IsPresent,
@@ -211,7 +211,7 @@ public sealed partial class DevicesViewModel : PageViewModel
         if (r.Message == "elev.cancelled") { State.ShowToast(Loc.T("elev.cancelled")); return; }
         if (r.Success) Dialog.Info(Loc.T("rb.title"), Loc.T("rb.done") + (r.RebootRequired ? "\n\n" + Loc.T("common.reboot") : ""));
         else Dialog.Info(Loc.T("rb.title"), Loc.T(r.Message.StartsWith("no-more") ? "rb.unavailable" : "rb.failed"),
-            $"{r.Code}: {r.Message}", ok: false);
+            $"{r.Code}: {r.Message}", success: false);
         await _actions.RescanAsync();
     }
 

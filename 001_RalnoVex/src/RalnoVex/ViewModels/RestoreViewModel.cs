@@ -126,12 +126,12 @@ public sealed partial class RestoreViewModel : PageViewModel
             case 4:
                 var chosen = Items.Where(i => i.IsSelected && i.Enabled).ToList();
                 if (chosen.Count == 0) { State.ShowToast(Loc.T("rs.select.first")); break; }
-                int newer = chosen.Count(i => i.I.Fit is RestoreFit.NewerExisting or RestoreFit.GenericOlder);
+                int newer = chosen.Count(i => i.I.Fit is RestoreFit.Older);
                 string msg = Loc.F("rs.confirm", chosen.Count)
                     + (newer > 0 ? "\n\n" + Loc.F("rs.confirm.older", newer) : "")
                     + (Session!.Warnings.Contains("restore.warn.otherpc") ? "\n\n" + Loc.T("restore.warn.otherpc") : "");
                 var (ok, opts) = Dialog.ConfirmWithOptions(Loc.T(""), msg, Loc.T("rs.do"),
-                    new DialogOption(Loc.T("upd.opt.rp"), CreateRestorePoint, Loc.T("upd.opt.rp.tip")));
+                    new[] { new DialogOption(Loc.T("upd.opt.rp"), CreateRestorePoint, Loc.T("upd.opt.rp.tip")) });
                 if (!ok) break;
                 Step = 5;
                 RestoreOutcome? outcome = null;
@@ -145,7 +145,7 @@ public sealed partial class RestoreViewModel : PageViewModel
                 if (outcome.Error.Length > 0) { ResultText = Loc.T(outcome.Error); Step = 6; break; }
                 foreach (var (item, result) in outcome.Results)
                     Results.Add($"{(result.Success ? "✓" : "✗")} {item.Entry.OriginalName}  —  {(result.Success
-                        ? (item.Fit == RestoreFit.BundledInStore ? Loc.T("rs.added.store") : Loc.T("rs.installed"))
+                        ? (item.Fit == RestoreFit.NoDevice ? Loc.T("rs.added.store") : Loc.T("rs.installed"))
                         : Loc.T("rs.failed") + " (" + result.Message + ")")}");
                 foreach (var r in Items.Where(i => !i.IsSelected || !i.Enabled))
                     Results.Add("–  " + r.I.Entry.OriginalName + "  —  " + Loc.T("rs.skipped"));

@@ -135,7 +135,7 @@ public sealed partial class StoreViewModel : PageViewModel
         var (yes, opts) = Dialog.ConfirmWithOptions(Loc.T("store.add.title"),
             Loc.F("store.add.confirm", infos.Count), Loc.T("store.add.do"),
             new[] { new DialogOption(Loc.T("store.add.install"), true, Loc.T("store.add.install.tip")) },
-            info: preview.ToString());
+            details: preview.ToString());
         if (!yes) return;
         JobResult? job = null;
         await State.RunAsync("store.adding", async ct =>
@@ -170,7 +170,7 @@ public sealed partial class StoreViewModel : PageViewModel
         BackupRunResult? r = null;
         await State.RunAsync("bk.running", async ct =>
         {
-            r = await _backup.CreateAsync(inv, BackupMode.SelectedPackages, sel, dlg.FolderName, false, new Progress<(string, int, int)>(x =>
+            r = await _backup.CreateAsync(inv, BackupMode.Selective, sel, dlg.FolderName, false, new Progress<(string, int, int)>(x =>
                 State.Progress(Loc.T(x.Item1), x.Item2, x.Item3)), ct);
         });
         if (r == null || r.Cancelled) return;

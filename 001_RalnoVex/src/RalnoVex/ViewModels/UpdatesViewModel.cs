@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using RalnoVex.Controls;
@@ -59,7 +60,7 @@ public sealed partial class UpdatesViewModel : PageViewModel
         {
             var ign = ignored.Contains(c.Key);
             if (ign && !ShowIgnored) continue;
-            if (c.Confidence == UpdateConfidence.UnverifiableAlternative && !ShowAlternatives) continue;
+            if (c.Confidence == UpdateConfidence.Alternative && !ShowAlternatives) continue;
             Rows.Add(new UpdateRow(c, ign));
         }
         foreach (var (src, stat) in last.SourceStatus)
@@ -130,9 +131,9 @@ public sealed partial class UpdatesViewModel : PageViewModel
         var sb = new System.Text.StringBuilder();
         foreach (var c in sel)
             sb.AppendLine($"• {c.DeviceName}: {(c.InstalledVersion.Length > 0 ? c.InstalledVersion : "—")} → {c.AvailableVersion}  [{Loc.T("src." + DeviceRow.SourceKey(c.Source))}, {Loc.T("conf." + c.Confidence)}]");
-        bool hasAlt = sel.Any(c => c.Confidence == UpdateConfidence.UnverifiableAlternative);
+        bool hasAlt = sel.Any(c => c.Confidence == UpdateConfidence.Alternative);
         // Catalog candidates whose downloaded INF is gone need a fresh check before the confirmation.
-        if (sel.Where(c => c.Source == UpdateSourceKind.Catalog && c.InfPath.Length > 0 && !File.Exists(c.InfPath)).ToList() is { Count: > 0 })
+        if (sel.Where(c => c.Source == UpdateSourceKind.UpdateCatalog && c.InfPath.Length > 0 && !File.Exists(c.InfPath)).ToList() is { Count: > 0 })
         {
             State.ShowToast(Loc.T("upd.catalog.recheck"));
             await Check();
@@ -150,7 +151,7 @@ public sealed partial class UpdatesViewModel : PageViewModel
         };
         var (ok, chosen) = Dialog.ConfirmWithOptions(Loc.T("upd.confirm.title"),
             Loc.F("upd.confirm", sel.Count) + (hasAlt ? "\n\n" + Loc.T("upd.confirm.alt") : ""),
-            Loc.T("upd.install"), opts, preview: sb.ToString());
+            Loc.T("upd.install"), opts, details: sb.ToString());
         if (!ok) return;
 
         InstallOutcome? outcome = null;
@@ -161,8 +162,8 @@ public sealed partial class UpdatesViewModel : PageViewModel
             {
                 State.BusyText = Loc.T("upd.backing.up");
                 var root = _settings.Value.BackupFolder.Length > 0 ? _settings.Value.BackupFolder : _paths.DefaultBackupRoot;
-                backup = await _backup.CreateAsync(inv, BackupMode.SelectedPackages, thirdPartyPkgs, root, false,
-                    new Progress<(string, int, int)>(x => State.Progress(Loc.T(x.Item1), x.Item2, x.Item3)), ct, saveRegistry: false);
+                backup = await _backup.CreateAsync(inv, BackupMode.Selective, thirdPartyPkgs, root, false,
+                    new Progress<(string, int, int)>(x => State.Progress(Loc.T(x.Item1), x.Item2, x.Item3)), ct);
                 if (backup.Cancelled) return;
                 if (!backup.Success && !Dialog.Confirm(Loc.T("upd.confirm.title"), Loc.T("upd.backup.failed.continue"), Loc.T("upd.install"), danger: true)) return;
             }
@@ -172,7 +173,7 @@ public sealed partial class UpdatesViewModel : PageViewModel
             var rejected = new List<string>();
             foreach (var c in sel)
             {
-                if (c.Source != UpdateSourceKind.Catalog || c.InfPath.Length > 0) { usable.Add(c); continue; }
+                if (c.Source != UpdateSourceKind.UpdateCatalog || c.InfPath.Length > 0) { usable.Add(c); continue; }
                 State.BusyText = Loc.F("upd.downloading", c.Title, Loc.Instance.Size(c.DownloadBytes));
                 State.BusyProgress = -1;
                 var revalidated = inv is null ? null : await _engine.PrepareCatalogAsync(c, inv, ct);

@@ -55,19 +55,19 @@ public sealed partial class CleanupViewModel : PageViewModel
         Rows.Clear();
         if (_inv.Current is not { } inv) return;
         _all = CleanupAnalyzer.Analyze(inv.Packages);
-        var shown = _all.Where(c => c.Risk == CleanupRisk.Safe || (IncludeMedium && c.Risk == CleanupRisk.Medium)).ToList();
+        var shown = _all.Where(c => c.Risk == CleanupRisk.Low || (IncludeMedium && c.Risk == CleanupRisk.Medium)).ToList();
         foreach (var c in shown)
         {
-            var row = new PackageRow(c.Package, c) { IsSelected = c.Risk == CleanupRisk.Safe };
+            var row = new PackageRow(c.Package, c) { IsSelected = c.Risk == CleanupRisk.Low };
             row.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(PackageRow.IsSelected)) UpdateTotals(); };
             Rows.Add(row);
         }
         CandidateCount = shown.Count.ToString();
         Reclaimable = Loc.Instance.Size(shown.Sum(c => c.Package.SizeBytes));
         Summary = Loc.F("clean.summary", _all.Count,
-            _all.Count(c => c.Risk == CleanupRisk.Safe),
+            _all.Count(c => c.Risk == CleanupRisk.Low),
             _all.Count(c => c.Risk == CleanupRisk.Medium),
-            _all.Count(c => c.Risk is CleanupRisk.Active or CleanupRisk.Preserve));
+            _all.Count(c => c.Risk is CleanupRisk.Blocked or CleanupRisk.High));
         UpdateTotals();
     }
 
@@ -86,7 +86,7 @@ public sealed partial class CleanupViewModel : PageViewModel
     public static async Task DeleteWithConfirmAsync(IReadOnlyList<PackageRow> sel, IDriverStoreManager manager,
         AppState state, IInventoryService inv)
     {
-        int medium = sel.Count(r => r.Risk != CleanupRisk.Safe);
+        int medium = sel.Count(r => r.Risk != CleanupRisk.Low);
         string detail = string.Join("\n", sel.Select(r =>
             $"{r.P.PublishedName}  {r.P.OriginalName}  {r.P.Version}  [{r.RiskText}]  {r.ReasonText}"));
         if (!Dialog.Confirm(Loc.T("store.delete.title"),

@@ -1,3 +1,4 @@
+using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using RalnoVex.Core.Models;
 using RalnoVex.Core.Services;
@@ -17,7 +18,7 @@ public sealed partial class UpdateRow : ObservableObject
     public string ChecksText => string.Join("\n", C.Checks.Select(k => "✓ " + Loc.T(k)));
     public string Details =>
         $"{C.Title}\n{Loc.T("upd.matched")}: {C.MatchedId}\n{Loc.T("col.provider")}: {C.Provider}\n{Loc.T("upd.signature")}: {C.SignatureInfo}" +
-        (C.Source == UpdateSourceKind.MicrosoftCatalog ? "\nMicrosoft Update Catalog: " + C.CatalogUpdateId + (C.InfPath.Length > 0 ? "\nINF: " + Path.GetFileName(C.InfPath) : "")
+        (C.Source == UpdateSourceKind.UpdateCatalog ? "\nMicrosoft Update Catalog: " + C.CatalogUpdateId + (C.InfPath.Length > 0 ? "\nINF: " + Path.GetFileName(C.InfPath) : "")
          : C.InfPath.Length > 0 ? "\nINF: " + C.InfPath : "") +
         (C.DownloadBytes > 0 ? "\n" + Loc.T("upd.download") + ": " + Loc.Instance.Size(C.DownloadBytes) : "") + "\n\n" + ChecksText;
     public UpdateRow(UpdateCandidate c, bool ignored) { C = c; Ignored = ignored; IsSelected = c.IsStrong && !c.DeviceDisconnected && !ignored; }

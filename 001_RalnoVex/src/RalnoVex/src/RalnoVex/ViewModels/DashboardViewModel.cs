@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel; using System.Windows; using CommunityToolkit.Mvvm.ComponentModel; using CommunityToolkit.Mvvm.Input; using RalnoVex.Core.Models; using RalnoVex.Core.Services;
+using HistoryKind = RalnoVex.Core.Services.HistoryKind;
 namespace RalnoVex.ViewModels;
 
 public sealed partial class DashboardViewModel : PageViewModel
@@ -102,7 +103,7 @@ public sealed partial class DashboardViewModel : PageViewModel
                     ScanLog.Add($"   {Loc.T("cat." + g.Key)}: {g.Count()}");
                 foreach (var p in present.Where(d => d.HasProblem)) ScanLog.Add(Loc.F("scan.problem", p.Name, p.ProblemCode));
                 foreach (var w in inv.Warnings) ScanLog.Add("⚠ " + w);
-                _history.Add(HistoryKind.Scan, true, "scan.done", details: $"{present.Count} devices, {inv.Packages.Count} packages");
+                _history.Add(HistoryKind.Scan, true, "scan.done", detail: $"{present.Count} devices, {inv.Packages.Count} packages");
                 Refresh();
 
                 if (_settings.Value.UseWindowsUpdate || _settings.Value.UseUpdateCatalog || _settings.Value.UseDriverStore || _settings.Value.RepositoryFolders.Count > 0)
