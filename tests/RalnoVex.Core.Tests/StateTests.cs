@@ -80,4 +80,13 @@ public class StateTests
         Assert.False(devices[1].IsThirdParty);
         Assert.True(devices[7].IsDisabled && !devices[7].HasProblem);
     }
+
+    [Fact]
+    public void String_table_loads_through_Loc_and_fills_placeholders()
+    {
+        // The default language (nl) has no table of its own and falls back to English.
+        Assert.Equal("Dashboard", Loc.T("nav.dashboard"));
+        Assert.Equal("Back up 3 driver packages to D:\\B?", Loc.F("bk.confirm", 3, "D:\\B"));
+        Assert.Equal("no.such.key", Loc.T("no.such.key"));
+    }
 }
