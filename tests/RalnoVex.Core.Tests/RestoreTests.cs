@@ -48,17 +48,23 @@ public class RestoreTests
         ],
     };
 
+    /// <summary>The backup with one package tampered with, opened, verified and rated against <see cref="Current"/>.</summary>
+    private static async Task<(IRestoreService, RestoreSession, string)> Rated(TestEnv env)
+    {
+        var folder = await Backup(env.Dir("b"));
+        File.AppendAllText(Path.Combine(folder, "Drivers/bad/bad.inf"), "; tampered");
+        var restore = env.Get<IRestoreService>();
+        var s = restore.Open(folder);
+        await restore.VerifyAsync(s);
+        restore.CheckCompatibility(s, Current());
+        return (restore, s, folder);
+    }
+
     [Fact]
     public async Task Open_verify_and_rate_each_package_against_the_devices_present()
     {
         using var env = new TestEnv();
-        var folder = await Backup(env.Dir("b"));
-        File.AppendAllText(Path.Combine(folder, "Drivers/bad/bad.inf"), "; tampered");
-        var restore = env.Get<IRestoreService>();
-
-        var s = restore.Open(folder);
-        await restore.VerifyAsync(s);
-        restore.CheckCompatibility(s, Current());
+        var (restore, s, folder) = await Rated(env);
 
         Assert.False(s.Verify!.Ok);
         Assert.Equal(["restore.warn.otherpc"], s.Warnings);
@@ -105,7 +111,7 @@ public class RestoreTests
     }
 
     [Fact]
-    public async Task Open_refuses_a_folder_without_a_manifest_and_a_missing_path()
+    public void Open_refuses_a_folder_without_a_manifest_and_a_missing_path()
     {
         using var env = new TestEnv();
         var restore = env.Get<IRestoreService>();
@@ -117,12 +123,7 @@ public class RestoreTests
     public async Task Restore_never_hands_a_package_that_failed_its_checksum_to_windows()
     {
         using var env = new TestEnv();
-        var folder = await Backup(env.Dir("b"));
-        File.AppendAllText(Path.Combine(folder, "Drivers/bad/bad.inf"), "; tampered");
-        var restore = env.Get<IRestoreService>();
-        var s = restore.Open(folder);
-        await restore.VerifyAsync(s);
-        restore.CheckCompatibility(s, Current());
+        var (restore, s, _) = await Rated(env);
 
         var outcome = await restore.RestoreAsync(s, s.Items.Where(i => i.Fit == RestoreFit.HashMismatch), false);
 

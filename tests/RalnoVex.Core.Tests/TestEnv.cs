@@ -15,7 +15,7 @@ public sealed class TestEnv : IDisposable
     public TestEnv()
     {
         Paths = new AppPaths(Path.Combine(Root, "data"), Path.Combine(Root, "backups"));
-        Services = new ServiceCollection().AddRalnoVexCore(Paths).BuildServiceProvider();
+        Services = new ServiceCollection().AddRalnoVexCore(Paths).BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true });
     }
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();

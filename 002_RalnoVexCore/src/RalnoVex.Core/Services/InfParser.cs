@@ -10,12 +10,7 @@ public static class InfParser
 {
     public static InfInfo? TryParse(string path, int build)
     {
-        try
-        {
-            var info = new FileInfo(path);
-            if (!info.Exists || info.Length > 16 * 1024 * 1024) return null;
-            return Parse(path, File.ReadAllText(path), build);
-        }
+        try { return Parse(path, File.ReadAllText(path), build); }
         catch { return null; }
     }
 

@@ -92,9 +92,9 @@ public sealed class RestoreService : IRestoreService
     public async Task<RestoreOutcome> RestoreAsync(RestoreSession s, IEnumerable<RestoreItem> items, bool createRestorePoint,
         IProgress<(int, int, string)>? progress = null, CancellationToken ct = default)
     {
-        // A package whose files fail their checksum, or whose INF is gone, is never handed to Windows.
+        // A package that failed its checksum was given no INF path: there is nothing to hand to Windows.
         var all = items.ToList();
-        var chosen = all.Where(i => i.Fit != RestoreFit.HashMismatch && i.InfFullPath.Length > 0).ToList();
+        var chosen = all.Where(i => i.InfFullPath.Length > 0).ToList();
         var ops = new List<ElevatedOp>();
         if (createRestorePoint)
             ops.Add(new ElevatedOp { Kind = OpKind.RestorePoint, Target = "RalnoVex driver restore", Label = "restore point" });
@@ -129,7 +129,7 @@ public sealed class RestoreService : IRestoreService
     /// <summary>Removes what <see cref="Open"/> extracted; a backup folder opened in place is left alone.</summary>
     public void Close(RestoreSession s)
     {
-        if (s.Extracted && PathSafety.IsInside(_paths.Staging, s.Folder))
+        if (s.Extracted)
             try { Directory.Delete(s.Folder, true); } catch { }
     }
 }

@@ -84,13 +84,7 @@ public sealed class SettingsService : ISettingsService
     {
         lock (_lock)
         {
-            try
-            {
-                // Write next to the file, then swap, so a crash never leaves half a file.
-                var tmp = _paths.Settings + ".tmp";
-                File.WriteAllText(tmp, JsonSerializer.Serialize(Value, Json));
-                File.Move(tmp, _paths.Settings, overwrite: true);
-            }
+            try { File.WriteAllText(_paths.Settings, JsonSerializer.Serialize(Value, Json)); }
             catch (Exception ex) { _log.Error("settings", "save failed", ex.Message); }
         }
     }
