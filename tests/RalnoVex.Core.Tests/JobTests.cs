@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Xml.Linq;
 using RalnoVex.Core.Services;
@@ -77,14 +78,18 @@ public class JobTests
     [InlineData("Monthly", "ScheduleByMonthDayOfWeek")]
     public void Schedule_xml_starts_the_scheduled_backup(string frequency, string element)
     {
-        var xml = ScheduleXml.Build(frequency, "03:30", DayOfWeek.Tuesday, @"C:\Program Files\RalnoVex\RalnoVex.exe", "PC\\anna & co");
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("th-TH");   // Buddhist calendar: the year would read 25xx
+        string xml;
+        try { xml = ScheduleXml.Build(frequency, "03:30", DayOfWeek.Tuesday, @"C:\Program Files\RalnoVex\RalnoVex.exe", "PC\\anna & co"); }
+        finally { CultureInfo.CurrentCulture = culture; }
         Assert.StartsWith("<?xml version=\"1.0\" encoding=\"UTF-16\"?>", xml);
         var doc = XDocument.Parse(xml);
         XNamespace ns = "http://schemas.microsoft.com/windows/2004/02/mit/task";
         var exec = doc.Descendants(ns + "Exec").Single();
         Assert.Equal(@"C:\Program Files\RalnoVex\RalnoVex.exe", exec.Element(ns + "Command")!.Value);
         Assert.Equal(ScheduleXml.Argument, exec.Element(ns + "Arguments")!.Value);
-        Assert.EndsWith("T03:30:00", doc.Descendants(ns + "StartBoundary").Single().Value);
+        Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "T03:30:00", doc.Descendants(ns + "StartBoundary").Single().Value);
         Assert.Equal("PC\\anna & co", doc.Descendants(ns + "UserId").Single().Value);
         var schedule = doc.Descendants(ns + element).Single();
         if (frequency != "Daily") Assert.NotNull(schedule.Descendants(ns + "Tuesday").SingleOrDefault());

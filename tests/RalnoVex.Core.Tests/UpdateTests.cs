@@ -52,6 +52,10 @@ public class UpdateTests
         Assert.Equal("Literal \"Name\"", win11.Models.Values.Single());
 
         Assert.Empty(InfParser.Parse("c:\\x\\e2f.inf", MultiOs, 17763)!.Models);   // no section for this build
+
+        // The highest OS version wins over the order the decorations are listed in.
+        var byOs = InfParser.Parse("o.inf", "[Version]\nProvider=A\n[Manufacturer]\nA=M,NTamd64.6.1,NTamd64.10.0\n[M.NTamd64.6.1]\nOld=I,PCI\\VEN_1&DEV_1\n[M.NTamd64.10.0]\nNew=I,PCI\\VEN_1&DEV_2\n", 22631)!;
+        Assert.Equal(["PCI\\VEN_1&DEV_2"], byOs.Models.Keys);
     }
 
     [Fact]

@@ -136,6 +136,7 @@ public sealed partial class SettingsViewModel : PageViewModel
     private void ClearCache()
     {
         foreach (var f in Directory.GetFiles(_paths.Cache)) { try { File.Delete(f); } catch { } }
+        foreach (var d in Directory.GetDirectories(_paths.Cache)) { try { Directory.Delete(d, true); } catch { } }   // Update Catalog packages
         foreach (var d in Directory.GetDirectories(_paths.Staging)) { try { Directory.Delete(d, true); } catch { } }
         State.ShowToast(Loc.T("set.cache.cleared"));
     }

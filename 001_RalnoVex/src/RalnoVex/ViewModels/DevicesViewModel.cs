@@ -84,6 +84,7 @@ public sealed partial class DevicesViewModel : PageViewModel
     [ObservableProperty] private string _summary = "";
     [ObservableProperty] private bool _grouped = true;
     private bool _stale = true;
+    private UpdateScanResult? _rowsFrom;   // the update check the rows were built from
 
     public DevicesViewModel(AppState state, IInventoryService inv, IUpdateEngine updates, IUpdateInstaller installer,
         ISettingsService settings, IElevationActions actions)
@@ -93,12 +94,13 @@ public sealed partial class DevicesViewModel : PageViewModel
         View.Filter = o => Matches((DeviceRow)o);
         ApplyGrouping();
         _inv.Changed += (_, _) => Application.Current.Dispatcher.BeginInvoke(Reload);
+        _settings.Changed += (_, _) => _stale = true;   // show disconnected devices: next time the page is shown
     }
 
 
     public override void OnNavigatedTo()
     {
-        if (Rows.Count == 0 || _stale) Reload();
+        if (Rows.Count == 0 || _stale || _rowsFrom != _updates.Last) Reload();
     }
 
     public override void OnLanguageChanged()
@@ -110,6 +112,7 @@ public sealed partial class DevicesViewModel : PageViewModel
     public void Reload()
     {
         _stale = false;
+        _rowsFrom = _updates.Last;
         var inv = _inv.Current;
         var selId = Selected?.D.InstanceId;
         Rows.Clear();
@@ -145,7 +148,7 @@ public sealed partial class DevicesViewModel : PageViewModel
             "updates" => r.Update is not null,
             "thirdparty" => d.IsPresent && d.IsThirdParty,
             "disconnected" => !d.IsPresent,
-            _ => d.IsPresent
+            _ => d.IsPresent || _settings.Value.ShowDisconnected
         };
         if (!byFilter) return false;
         if (string.IsNullOrWhiteSpace(Search)) return true;

@@ -10,7 +10,6 @@ internal static class NativeMethods
     public const uint DIGCF_PRESENT = 0x02;
     public const uint DIGCF_ALLCLASSES = 0x04;
     public const int ERROR_NO_MORE_ITEMS = 259;
-    public const int ERROR_INSUFFICIENT_BUFFER = 122;
     public const int CR_SUCCESS = 0;
 
     public const uint DEVPROP_TYPE_UINT32 = 0x07;

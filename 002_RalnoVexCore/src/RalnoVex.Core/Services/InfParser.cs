@@ -45,7 +45,7 @@ public static class InfParser
             var best = decorations
                 .Select(d => (Decoration: d, Build: DecorationBuild(d)))
                 .Where(d => d.Build is not null && (build <= 0 || d.Build <= build))
-                .OrderByDescending(d => d.Build)
+                .OrderByDescending(d => DecorationOs(d.Decoration)).ThenByDescending(d => d.Build)
                 .Select(d => d.Decoration)
                 .FirstOrDefault();
             if (best == null || !sections.TryGetValue(fields[0] + "." + best, out var models)) continue;
@@ -73,6 +73,13 @@ public static class InfParser
         if (p.Length > 3 && p[3].Length > 0 && p[3] != "0x1" && p[3] != "1") return null;   // server or DC only
         if (p.Length > 5 && p[5].Length > 0) return int.TryParse(p[5], out var b) ? b : null;
         return 0;
+    }
+
+    /// <summary>OS version (major.minor) a decoration names, 0.0 when it names none.</summary>
+    private static Version DecorationOs(string decoration)
+    {
+        var p = decoration.Split('.');
+        return new Version(p.Length > 1 && int.TryParse(p[1], out var major) ? major : 0, p.Length > 2 && int.TryParse(p[2], out var minor) ? minor : 0);
     }
 
     private static Dictionary<string, List<string>> ReadSections(string text)

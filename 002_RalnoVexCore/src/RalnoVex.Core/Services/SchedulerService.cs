@@ -26,7 +26,7 @@ public static class ScheduleXml
         };
         var task = E("Task", new XAttribute("version", "1.2"),
             E("RegistrationInfo", E("Description", "RalnoVex driver store backup")),
-            E("Triggers", E("CalendarTrigger", E("StartBoundary", $"{DateTime.Today:yyyy-MM-dd}T{time}:00"), E("Enabled", true), schedule)),
+            E("Triggers", E("CalendarTrigger", E("StartBoundary", string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{DateTime.Today:yyyy-MM-dd}T{time}:00")), E("Enabled", true), schedule)),
             E("Principals", E("Principal", new XAttribute("id", "Author"),
                 E("UserId", user), E("LogonType", "S4U"), E("RunLevel", "HighestAvailable"))),
             E("Settings",
