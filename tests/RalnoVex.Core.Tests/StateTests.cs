@@ -84,9 +84,29 @@ public class StateTests
     [Fact]
     public void String_table_loads_through_Loc_and_fills_placeholders()
     {
-        // The default language (nl) has no table of its own and falls back to English.
-        Assert.Equal("Dashboard", Loc.T("nav.dashboard"));
-        Assert.Equal("Back up 3 driver packages to D:\\B?", Loc.F("bk.confirm", 3, "D:\\B"));
-        Assert.Equal("no.such.key", Loc.T("no.such.key"));
+        // Every language has every English key, with the English value's placeholders.
+        var en = Loc.LoadTable("en");
+        foreach (var lang in Loc.Languages)
+        {
+            var table = Loc.LoadTable(lang);
+            Assert.Equal(en.Keys.Order(), table.Keys.Order());
+            foreach (var (key, value) in table) Assert.Equal((key, Placeholders(en[key])), (key, Placeholders(value)));
+        }
+
+        var language = Loc.Instance.Language;
+        try
+        {
+            Loc.Instance.SetLanguage("en");
+            Assert.Equal("Back up 3 driver packages to D:\\B?", Loc.F("bk.confirm", 3, "D:\\B"));
+            Loc.Instance.SetLanguage("nl");
+            Assert.Equal("Instellingen", Loc.T("nav.settings"));
+            Loc.Instance.SetLanguage("de");
+            Assert.Equal("Einstellungen", Loc.T("nav.settings"));
+            Assert.Equal("no.such.key", Loc.T("no.such.key"));
+        }
+        finally { Loc.Instance.SetLanguage(language); }
     }
+
+    private static string Placeholders(string text)
+        => string.Join(" ", System.Text.RegularExpressions.Regex.Matches(text, @"\{\d+[^}]*\}").Select(m => m.Value).Order());
 }
