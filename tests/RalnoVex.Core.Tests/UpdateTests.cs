@@ -1,3 +1,6 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
+using System.Security.Cryptography.X509Certificates;
 using RalnoVex.Core.Models;
 using RalnoVex.Core.Services;
 
@@ -136,6 +139,41 @@ public class UpdateTests
         Assert.All(found, c => Assert.Equal(UpdateConfidence.Verified, c.Confidence));
         Assert.Equal((true, "chk.hwid"), (found[0].MatchedByHardwareId, found[0].Checks[1]));
         Assert.Equal((false, "chk.compatid", "Intel"), (found[1].MatchedByHardwareId, found[1].Checks[1], found[1].Provider));
+    }
+
+    [Fact]
+    public void Catalog_signature_needs_a_trusted_code_signing_chain()
+    {
+        using var env = new TestEnv();
+        var inf = new InfInfo { Path = Path.Combine(env.Dir("pkg"), "e2f.inf"), CatalogFile = "e2f64.cat" };
+        File.WriteAllText(inf.Path, MultiOs);
+        var now = DateTimeOffset.UtcNow;
+        using var rootKey = RSA.Create(2048);
+        var rootReq = new CertificateRequest("CN=RalnoVex Test Root", rootKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        rootReq.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        using var root = rootReq.CreateSelfSigned(now.AddDays(-1), now.AddDays(1));
+        using var trusted = X509CertificateLoader.LoadCertificate(root.RawData);
+        using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        store.Add(trusted);
+        try
+        {
+            SignatureCheck SignAndVerify(string purpose)
+            {
+                using var key = RSA.Create(2048);
+                var req = new CertificateRequest("CN=Intel", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                req.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid(purpose)], false));
+                using var issued = req.Create(root, now.AddHours(-1), now.AddHours(1), [1, 2, 3]);
+                using var signer = issued.CopyWithPrivateKey(key);
+                var cms = new SignedCms(new ContentInfo(SHA256.HashData(File.ReadAllBytes(inf.Path))));
+                cms.ComputeSignature(new CmsSigner(signer), silent: true);
+                File.WriteAllBytes(Path.Combine(env.Root, "pkg", inf.CatalogFile), cms.Encode());
+                return SignatureService.VerifyCatalogForInf(inf);
+            }
+            Assert.Equal(new SignatureCheck(true, "Intel", "catalog"), SignAndVerify("1.3.6.1.5.5.7.3.3"));      // code signing
+            Assert.Equal(new SignatureCheck(false, "Intel", "untrusted"), SignAndVerify("1.3.6.1.5.5.7.3.1"));   // server authentication
+        }
+        finally { store.Remove(trusted); }
     }
 
     [Fact]

@@ -194,7 +194,7 @@ public sealed class ElevatedExecutor
                         new[] { "/add-driver", op.Target },
                         ct);
                     return new OpResult {
-                        Success = r.ExitCode == 0 || r.ExitCode == 259, // exact exit codes, not message words
+                        Success = r.ExitCode is 0 or 259 or 3010, // exact exit codes, not message words
                         Code = r.ExitCode, Output = Trim(r.Output + r.Error), RebootRequired = r.ExitCode == 3010,
                     };
                 }

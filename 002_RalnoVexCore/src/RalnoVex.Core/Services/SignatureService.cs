@@ -7,7 +7,7 @@ namespace RalnoVex.Core.Services;
 
 /// <summary>
 /// Checks an INF against the security catalog (.cat) it names: the catalog's PKCS#7 signature must
-/// verify, its signer must chain to a trusted root, and the INF's SHA-1 or SHA-256 hash must be listed in it.
+/// verify, its signer must chain to a trusted root for code signing, and the INF's SHA-1 or SHA-256 hash must be listed in it.
 /// </summary>
 public static class SignatureService
 {
@@ -31,6 +31,7 @@ public static class SignatureService
             chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
             chain.ChainPolicy.VerificationFlags = X509VerificationFlags.IgnoreNotTimeValid;   // catalogs are timestamped
             chain.ChainPolicy.ExtraStore.AddRange(cms.Certificates);
+            chain.ChainPolicy.ApplicationPolicy.Add(new Oid("1.3.6.1.5.5.7.3.3"));   // code signing
             if (!chain.Build(cert)) return new SignatureCheck(false, signer, "untrusted");
 
             // The catalog lists each member file by its hash.
