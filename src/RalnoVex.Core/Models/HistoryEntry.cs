@@ -1,11 +1,11 @@
-namespace RalnoVex.Core.Models;
+using RalnoVex.Core.Services;
 
-public enum HistoryKind { Scan, DriverInstall, DriverRemove, Restore, Backup, Boot, Imported, Defrag, Info }
+namespace RalnoVex.Core.Models;
 
 public sealed record HistoryEntry(
     long Id,
     DateTime Time,
-    Services.HistoryKind Kind,
+    HistoryKind Kind,
     bool Success,
     string Device,
     string OldVersion,

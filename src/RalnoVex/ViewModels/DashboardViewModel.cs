@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel; using System.Windows; using CommunityToolkit.Mvvm.ComponentModel; using CommunityToolkit.Mvvm.Input; using RalnoVex.Core.Models; using RalnoVex.Core.Services;
-using HistoryKind = RalnoVex.Core.Services.HistoryKind;
 namespace RalnoVex.ViewModels;
 
 public sealed partial class DashboardViewModel : PageViewModel

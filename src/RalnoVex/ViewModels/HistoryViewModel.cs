@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using RalnoVex.Core.Models;
 using RalnoVex.Core.Services;
-using HistoryKind = RalnoVex.Core.Services.HistoryKind;
 
 namespace RalnoVex.ViewModels;
 
