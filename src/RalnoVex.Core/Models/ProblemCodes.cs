@@ -2,7 +2,7 @@ using RalnoVex.Core.Services;
 
 namespace RalnoVex.Core.Models;
 
-/// <summary>Что означает код проблемы устройства (опыт в духе CM_PROB).</summary>
+/// <summary>What a device problem code means (after the CM_PROB codes).</summary>
 public static class ProblemCodes
 {
     public const uint NotConfigured = 1;
@@ -50,11 +50,11 @@ public static class ProblemCodes
     public const uint NeedClassConfig = 56;
     public const uint GuestAssignmentFailed = 57;
 
-    /// <summary>Серьёзность по коду: Attention — не катастрофа, Problem — требует действия.</summary>
+    /// <summary>Severity by code: Attention is no disaster, Problem needs action.</summary>
     public static DeviceHealth Severity(uint code, bool present)
     {
         if (code == 0 || !present) return DeviceHealth.Good;
-        if (code == Phantom) return DeviceHealth.Good; // код 45 — фантом, не ошибка
+        if (code == Phantom) return DeviceHealth.Good; // code 45 is a phantom, not an error
         return code switch
         {
             SystemShutdown or HeldForEject or WillBeRemoved or Disabled or NeedRestart or WaitingOnDependency => DeviceHealth.Attention,
@@ -62,7 +62,7 @@ public static class ProblemCodes
         };
     }
 
-    /// <summary>Подсказка действия для кода.</summary>
+    /// <summary>The suggested action for a code.</summary>
     public static string FixKey(uint code) => code switch
     {
         NotConfigured or Reinstall or FailedInstall => "fix.install",

@@ -48,10 +48,10 @@ public interface IInventoryService
 
 public interface IRescueService
 {
-    /// <summary>«Аварийный набор» — драйвера выбранных категорий в одну папку.</summary>
+    /// <summary>Rescue kit: the drivers of the chosen categories in one folder.</summary>
     Task<(BackupRunResult result, bool copiedPortable, string target)> CreateAsync(Inventory inv, IEnumerable<DeviceCategory> categories, string target, bool copyPortable, IProgress<(string, int, int)>? progress = null, CancellationToken ct = default);
 
-    /// <summary>Добавление драйверов из папки в образ Windows.</summary>
+    /// <summary>Adds the drivers in a folder to a Windows image.</summary>
     Task<JobResult> InjectOfflineAsync(string imageRoot, string driverFolder, CancellationToken ct = default);
 }
 

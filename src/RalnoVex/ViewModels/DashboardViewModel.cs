@@ -40,7 +40,7 @@ public sealed partial class DashboardViewModel : PageViewModel
     {
         var inv = _inv.Current;
         HasScan = inv != null;
-        // پشتیبان‌گیری
+        // Backup
         var last = _history.LastSuccessful(HistoryKind.Backup);
         LastBackup = last == null ? Loc.T("dash.never") : Loc.Instance.Date(last);
         LastBackupSub = last == null ? Loc.T("dash.backup.advice") : Loc.F("dash.ago", Ago(last.Value));

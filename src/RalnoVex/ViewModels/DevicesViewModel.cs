@@ -106,7 +106,7 @@ public sealed partial class DevicesViewModel : PageViewModel
     public override void OnLanguageChanged()
     {
         base.OnLanguageChanged();
-        Reload();                      // satırlardaki metinler kurulurken üretilir
+        Reload();                      // row texts are made when the rows are built
     }
 
     public void Reload()

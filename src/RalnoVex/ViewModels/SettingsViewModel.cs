@@ -9,7 +9,7 @@ using Microsoft.Win32;
 
 namespace RalnoVex.ViewModels;
 
-/// <summary>Ustawienia + harmonogram + diagnostyka.</summary>
+/// <summary>Settings + schedule + diagnostics.</summary>
 public sealed partial class SettingsViewModel : PageViewModel
 {
     private readonly ISettingsService _s;
@@ -64,7 +64,7 @@ public sealed partial class SettingsViewModel : PageViewModel
     [RelayCommand]
     private void SetSection(string s) => Section = s;
 
-    // ====== Pola (przez zakładki) ======
+    // ====== Fields (by tab) ======
 
     public string Language { get => Loc.Instance.Language; set { Set(s => s.Language = value, nameof(Language)); Loc.Instance.SetLanguage(value); } }
     public ThemeChoice Theme { get => S.Theme; set { Set(s => s.Theme = value, nameof(Theme)); RalnoVex.Themes.ThemeManager.Apply(value, S.Accent); } }
@@ -156,8 +156,8 @@ public sealed partial class SettingsViewModel : PageViewModel
         State.ShowToast(Loc.T("report.saved"));
     }
 
-    // Dzienniki są otwarte w trybie współdzielonym (DiskLog) — odczyt przez FileShare.ReadWrite,
-    // żeby eksport diagnostyki nie kończył się błędem na własnym, bieżącym dzienniku.
+    // Logs are open in shared mode (Log): read them with FileShare.ReadWrite,
+    // so the diagnostics export does not fail on its own current log.
     private static void AddShared(System.IO.Compression.ZipArchive za, string file, string name)
     {
         using var src = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);

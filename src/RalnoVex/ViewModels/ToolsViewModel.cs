@@ -10,8 +10,8 @@ using RalnoVex.Controls;
 namespace RalnoVex.ViewModels;
 
 /// <summary>
-/// Giai đoạn 2: Công cụ — Chẩn đoán/sửa triển khai + So sánh snapshot (time-travel)
-/// + Hệ thống.
+/// Tools: diagnostics and device repair, snapshot comparison (time-travel)
+/// and system facts.
 /// </summary>
 public sealed partial class ToolsViewModel : PageViewModel
 {
@@ -21,7 +21,7 @@ public sealed partial class ToolsViewModel : PageViewModel
     private readonly IElevationActions _actions;
 
     public override string Key => "tools";
-    public override string Glyph => "\uE90F"; // Repair (không dùng emoji)
+    public override string Glyph => "\uE90F"; // Repair (no emoji)
 
     public AppState State { get; }
     [ObservableProperty] private string _tab = "diag";
@@ -32,15 +32,15 @@ public sealed partial class ToolsViewModel : PageViewModel
 
     [ObservableProperty] private string _diagSummary = "";
     [ObservableProperty] private string _snapLabel = "";
-    [ObservableProperty] private SnapshotRow? _snapA;  // null = hiện tại
-    [ObservableProperty] private SnapshotRow? _snapB;  // null = so với hiện tại
+    [ObservableProperty] private SnapshotRow? _snapA;  // null = current
+    [ObservableProperty] private SnapshotRow? _snapB;  // null = compare with current
 
     public ToolsViewModel(AppState state, IInventoryService inv, ISnapshotService snap,
                           IUpdateEngine updates, IElevationActions actions)
     { State = state; _inv = inv; _snap = snap; _updates = updates; _actions = actions; }
 
     public override void OnNavigatedTo() => Load();
-    /// cập nhật runtime: bản nhãn đã dựng giữ ngôn ngữ cũ.
+    /// Rebuild at runtime: labels already built keep the old language.
     public override void OnLanguageChanged() { base.OnLanguageChanged(); Load(); }
 
     [RelayCommand]
@@ -64,10 +64,10 @@ public sealed partial class ToolsViewModel : PageViewModel
             DiagSummary = Loc.T("dash.noscan.hint");
             return;
         }
-        // Chẩn đoán: chỉ thiết bị có TÌNH TRẠNG LỖI (mã != 0) — mục tiêu "sửa
-        // triển khai" là thiết bị Windows gắn cờ có driver/quyền, không phải
-        // "không có driver đi kèm" (vd card mạng Killer hiển thị ổn: cần driver
-        // đóng gói riêng từ nhà sản xuất, ngoài phạm vi tool → để mã 52/28).
+        // Diagnostics: only devices in an ERROR STATE (code != 0). "Repair" is for
+        // devices Windows flags over their driver or rights, not for "no driver
+        // bundled" (e.g. a Killer network card that looks fine: it needs the maker's
+        // own driver package, outside this tool's scope → left at code 52/28).
         foreach (var d in inv.Devices.Where(d => d.IsPresent && d.ProblemCode != 0)
                                      .OrderByDescending(d => ProblemCodes.Severity(d.ProblemCode, true)))
             ProblemRows.Add(new DeviceRow(d, ProblemCodes.Severity(d.ProblemCode, true), null));
@@ -94,7 +94,7 @@ public sealed partial class ToolsViewModel : PageViewModel
             : s.Build >= 19041 ? Loc.T("sys.support.win10") : Loc.T("sys.support.old"));
     }
 
-    /// Gọi Windows rê thiết bị rồi quét lại, ghi rõ có gì đổi hay không.
+    /// Has Windows rescan its devices, then scans again and says whether anything changed.
     [RelayCommand]
     private async Task WindowsSearch()
     {
@@ -105,7 +105,7 @@ public sealed partial class ToolsViewModel : PageViewModel
             await _actions.RescanAsync(ct);
         });
         if (res == null || res.Cancelled) return;
-        // bám sự thật mới ⇒ làm mới bảng (problem codes/driver đổi)
+        // follow the new facts ⇒ refresh the tables (problem codes/drivers changed)
         Load();
         Dialog.Info(Loc.T("diag.search"),
             res.AllSucceeded ? Loc.F("diag.search.done", ProblemRows.Count) : Loc.T("diag.search.failed"),
@@ -124,15 +124,15 @@ public sealed partial class ToolsViewModel : PageViewModel
         catch { }
     }
 
-    /// Driver đã cũ? Mang qua Trung tâm cập nhật (máy chủ thứ 3) thay vì tự tìm.
+    /// Driver out of date? Go to the Updates page (its sources) instead of searching here.
     [RelayCommand]
     private void FindUpdate() => State.Navigate?.Invoke("updates");
 
     [RelayCommand]
     private async Task SaveSnapshot()
     {
-        // Chỉ lưu từ bản quét thực (không lấy từ cache) — lưu từ bản cache cũ là
-        // "mốc bí mật" không bao giờ hoà khớp máy hiện tại.
+        // Save only from a real scan (not the cache): a snapshot of an old cached scan is
+        // a "hidden baseline" that never matches the machine as it is now.
         await State.RunAsync("scan.running", async ct =>
         {
             var cur = _inv.Current is { } c && !_inv.CurrentIsFromCache
@@ -162,7 +162,7 @@ public sealed partial class ToolsViewModel : PageViewModel
         var a = SnapA == null ? null : _snap.Load(SnapA.S.Path);
         var b = SnapB == null ? _inv.Current : _snap.Load(SnapB.S.Path);
         if (a == null || b == null) { State.ShowToast(Loc.T("snap.pick")); return; }
-        // Chọn 2 mốc theo thời gian: cũ→mới; lệnh gọi đã theo thứ tự → giữ.
+        // Order the two points in time: old→new; already in order → kept.
         if (a.ScannedAt > b.ScannedAt) (a, b) = (b, a);
 
         var cmp = SnapshotService.Compare(a, b);

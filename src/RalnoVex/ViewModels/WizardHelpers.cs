@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace RalnoVex.ViewModels;
 
-/// <summary>可勾选的选项。</summary>
+/// <summary>A checkable option.</summary>
 public sealed partial class Choice<T> : ObservableObject
 {
     public T    Value { get; }
@@ -17,7 +17,7 @@ public sealed partial class Choice<T> : ObservableObject
     { Value = value; Text = text; _isChecked = isChecked; Sub = sub; }
 }
 
-/// <summary>备份列表里的一项 · 日期 · 大小 · 是否已验证 等</summary>
+/// <summary>An item of the backup list · date · size · verified etc.</summary>
 public sealed class BackupListItem
 {
     public BackupInfo Info { get; }

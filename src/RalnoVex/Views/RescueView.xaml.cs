@@ -4,7 +4,7 @@ using System.Windows.Controls;
 namespace RalnoVex.Views;
 
 /// <summary>
-/// RescueView.xaml 的交互逻辑
+/// Interaction logic for RescueView.xaml
 /// </summary>
 public partial class RescueView : System.Windows.Controls.UserControl
 {

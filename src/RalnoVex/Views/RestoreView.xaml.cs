@@ -4,7 +4,7 @@ using System.Windows.Controls;
 namespace RalnoVex.Views;
 
 /// <summary>
-/// RestoreView.xaml 的交互逻辑
+/// Interaction logic for RestoreView.xaml
 /// </summary>
 public partial class RestoreView : System.Windows.Controls.UserControl
 {

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 namespace RalnoVex.Views;
 
 /// <summary>
-/// SettingsView.xaml 的交互逻辑
+/// Interaction logic for SettingsView.xaml
 /// </summary>
 public partial class SettingsView : System.Windows.Controls.UserControl
 {
