@@ -42,15 +42,15 @@ public sealed class DriverStoreManager : IDriverStoreManager
 
         if (ops.Count > 0)
         {
-            var done = await _elev.RunAsync(ops, progress, ct);
+            var job = await _elev.RunAsync(ops, progress, ct);
             foreach (var op in ops)
             {
                 var pkg = packages.First(x => x.PublishedName.Equals(op.Target, StringComparison.OrdinalIgnoreCase));
-                var res = done.Cancelled
+                var res = job.Cancelled
                     ? new OpResult { Success = false, Message = "elev.cancelled" }
-                    : done.Results.FirstOrDefault(r => r.Target == op.Target) ?? new OpResult { Success = false, Message = done.Error };
+                    : job.Results.FirstOrDefault(r => r.Target == op.Target) ?? new OpResult { Success = false, Message = job.Error };
                 results.Add((pkg, res));
-                if (!done.Cancelled)
+                if (!job.Cancelled)
                     _history.Add(HistoryKind.Delete, res.Success, res.Success ? "clean.deleted" : "clean.delete.failed",
                         pkg.OriginalName, pkg.Version, "", pkg.PublishedName + " " + res.Message);
             }

@@ -42,9 +42,9 @@ public sealed class UpdateEngine : IUpdateEngine
             {
                 res.Candidates.AddRange(MatchWindowsUpdate(wu.Updates, devices));
                 // missing updates for disconnected devices surface as review-only
-                var missing = inv.Devices.Where(d => !d.IsPresent && !s.ExcludedDevices.Contains(d.InstanceId, StringComparer.OrdinalIgnoreCase)).ToList();
+                var disconnected = inv.Devices.Where(d => !d.IsPresent && !s.ExcludedDevices.Contains(d.InstanceId, StringComparer.OrdinalIgnoreCase)).ToList();
                 HashSet<string> matchedIds = res.Candidates.Select(c => c.WindowsUpdateId).ToHashSet(StringComparer.OrdinalIgnoreCase);
-                foreach (var c in MatchWindowsUpdate(wu.Updates.Where(u => !matchedIds.Contains(u.UpdateId)), missing).GroupBy(c => c.WindowsUpdateId).Select(g => g.First()))
+                foreach (var c in MatchWindowsUpdate(wu.Updates.Where(u => !matchedIds.Contains(u.UpdateId)), disconnected).GroupBy(c => c.WindowsUpdateId).Select(g => g.First()))
                 {
                     c.DeviceDisconnected = true;
                     c.Confidence = UpdateConfidence.Alternative;
@@ -141,10 +141,10 @@ public sealed class UpdateEngine : IUpdateEngine
         DeviceInfo? device = inv.Devices.FirstOrDefault(d => d.InstanceId.Equals(pending.DeviceInstanceId, StringComparison.OrdinalIgnoreCase));
         if (device == null) return null;
         CatalogEntry entry = new() { UpdateId = pending.CatalogUpdateId, Title = pending.Title, Version = pending.AvailableVersion, SizeBytes = pending.DownloadBytes };
-        (string? dir, string st) = await _catalog.Client.PrepareAsync(entry, long.MaxValue, ct);
+        (string? dir, string fail) = await _catalog.Client.PrepareAsync(entry, long.MaxValue, ct);
         if (dir == null)
         {
-            _log.Warn("catalog", "prepare failed", new { pending.CatalogUpdateId, ST = st });
+            _log.Warn("catalog", "prepare failed", new { pending.CatalogUpdateId, reason = fail });
             return null;
         }
         List<string> infFiles = PathSafety.EnumerateFilesNoLinks(dir).Where(f => f.EndsWith(".inf", StringComparison.OrdinalIgnoreCase)).ToList();

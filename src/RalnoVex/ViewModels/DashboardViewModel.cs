@@ -107,8 +107,7 @@ public sealed partial class DashboardViewModel : PageViewModel
 
                 if (_settings.Value.UseWindowsUpdate || _settings.Value.UseUpdateCatalog || _settings.Value.UseDriverStore || _settings.Value.RepositoryFolders.Count > 0)
                 {
-                    var p2 = new Progress<string>(k => { ScanLog.Add(Loc.T(k)); State.BusyText = Loc.T(k); });
-                    var scan = await _updates.CheckAsync(inv, p2, ct);
+                    var scan = await _updates.CheckAsync(inv, prog, ct);
                     foreach (var (src, st) in scan.SourceStatus) ScanLog.Add($"   {Loc.T("src." + src)}: {Loc.T("srcstatus." + (st == "ok" || st == "off" || st == "unavailable" ? st : "error"))}" + (st is "ok" or "off" or "unavailable" ? "" : " (" + st + ")"));
                     ScanLog.Add(Loc.F("scan.found.updates", scan.Verified.Count(), scan.Candidates.Count - scan.Verified.Count()));
                 }

@@ -112,7 +112,7 @@ public sealed partial class RescueViewModel : PageViewModel
                     State.Progress(Loc.T(x.stage), x.step, x.total)), ct);
         });
         if (result == null) return;
-        var (r, may, outPath) = result.Value;
+        var (r, portable, outPath) = result.Value;
         if (r.Cancelled) return;
         if (!r.Success)
         {
@@ -120,7 +120,7 @@ public sealed partial class RescueViewModel : PageViewModel
             return;
         }
         ResultText = Loc.F("rescue.done", r.Exported, outPath) +
-                     (may ? "\n" + Loc.T("rescue.portable.copied") : "");
+                     (portable ? "\n" + Loc.T("rescue.portable.copied") : "");
         Dialog.Info(Loc.T("nav.rescue"), ResultText, success: true);
         AppState.OpenFolder(outPath);
     }

@@ -126,9 +126,9 @@ public sealed partial class RestoreViewModel : PageViewModel
             case 4:
                 var chosen = Items.Where(i => i.IsSelected && i.Enabled).ToList();
                 if (chosen.Count == 0) { State.ShowToast(Loc.T("rs.select.first")); break; }
-                int newer = chosen.Count(i => i.I.Fit is RestoreFit.Older);
+                int older = chosen.Count(i => i.I.Fit is RestoreFit.Older);
                 string msg = Loc.F("rs.confirm", chosen.Count)
-                    + (newer > 0 ? "\n\n" + Loc.F("rs.confirm.older", newer) : "")
+                    + (older > 0 ? "\n\n" + Loc.F("rs.confirm.older", older) : "")
                     + (Session!.Warnings.Contains("restore.warn.otherpc") ? "\n\n" + Loc.T("restore.warn.otherpc") : "");
                 var (ok, opts) = Dialog.ConfirmWithOptions(Loc.T(""), msg, Loc.T("rs.do"),
                     new[] { new DialogOption(Loc.T("upd.opt.rp"), CreateRestorePoint, Loc.T("upd.opt.rp.tip")) });
@@ -138,7 +138,7 @@ public sealed partial class RestoreViewModel : PageViewModel
                 await State.RunAsync("rs.running", async ct =>
                 {
                     outcome = await _restore.RestoreAsync(Session, chosen.Select(c => c.I), opts[0],
-                        new Progress<(int p, int t, string n)>(x => State.Progress(Loc.F("rs.installing", x.n), x.p, x.t)), ct);
+                        new Progress<(int Done, int Total, string Label)>(x => State.Progress(Loc.F("rs.installing", x.Label), x.Done, x.Total)), ct);
                 });
                 Results.Clear();
                 if (outcome is null || outcome.Cancelled) { Step = 4; State.ShowToast(Loc.T("elev.cancelled")); break; }

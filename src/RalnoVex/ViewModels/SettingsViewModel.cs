@@ -12,7 +12,7 @@ namespace RalnoVex.ViewModels;
 /// <summary>Settings + schedule + diagnostics.</summary>
 public sealed partial class SettingsViewModel : PageViewModel
 {
-    private readonly ISettingsService _s;
+    private readonly ISettingsService _settings;
     private readonly ISchedulerService _scheduler;
     private readonly AppPaths _paths;
     private readonly Log _log;
@@ -21,7 +21,7 @@ public sealed partial class SettingsViewModel : PageViewModel
     public override string Glyph => "\uE713";
 
     public AppState State { get; }
-    public AppSettings S => _s.Value;
+    public AppSettings S => _settings.Value;
     public string[] LanguageOptions => Loc.Languages;
     public string[] AccentOptions => RalnoVex.Themes.ThemeManager.Accents;
     public string DataFolder => _paths.DataRoot;
@@ -34,8 +34,8 @@ public sealed partial class SettingsViewModel : PageViewModel
     public string[] LogLevels { get; } = { "Debug", "Info", "Warning", "Error" };
     public DayOfWeek[] Days { get; } = Enum.GetValues<DayOfWeek>();
 
-    public SettingsViewModel(AppState state, ISettingsService s, ISchedulerService scheduler, AppPaths paths, Log log)
-    { State = state; _s = s; _scheduler = scheduler; _paths = paths; _log = log; }
+    public SettingsViewModel(AppState state, ISettingsService settings, ISchedulerService scheduler, AppPaths paths, Log log)
+    { State = state; _settings = settings; _scheduler = scheduler; _paths = paths; _log = log; }
 
     public override void OnNavigatedTo()
     {
@@ -59,7 +59,7 @@ public sealed partial class SettingsViewModel : PageViewModel
     }
 
     private void Set(Action<AppSettings> a, [System.Runtime.CompilerServices.CallerMemberName] string? prop = null)
-    { _s.Update(a); OnPropertyChanged(prop); }
+    { _settings.Update(a); OnPropertyChanged(prop); }
 
     [RelayCommand]
     private void SetSection(string s) => Section = s;
@@ -122,13 +122,13 @@ public sealed partial class SettingsViewModel : PageViewModel
     {
         var dlg = new OpenFolderDialog { Title = Loc.T("set.repo.add") };
         if (dlg.ShowDialog() != true) return;
-        _s.Update(s => { if (!s.RepositoryFolders.Contains(dlg.FolderName, StringComparer.OrdinalIgnoreCase)) s.RepositoryFolders.Add(dlg.FolderName); });
+        _settings.Update(s => { if (!s.RepositoryFolders.Contains(dlg.FolderName, StringComparer.OrdinalIgnoreCase)) s.RepositoryFolders.Add(dlg.FolderName); });
         Sync();
     }
 
-    [RelayCommand] private void RemoveRepository(string r) { _s.Update(s => s.RepositoryFolders.Remove(r)); Sync(); }
-    [RelayCommand] private void RemoveExcluded(string r) { _s.Update(s => s.ExcludedDevices.Remove(r)); Sync(); }
-    [RelayCommand] private void RemoveIgnored(string r) { _s.Update(s => s.IgnoredUpdates.Remove(r)); Sync(); }
+    [RelayCommand] private void RemoveRepository(string r) { _settings.Update(s => s.RepositoryFolders.Remove(r)); Sync(); }
+    [RelayCommand] private void RemoveExcluded(string r) { _settings.Update(s => s.ExcludedDevices.Remove(r)); Sync(); }
+    [RelayCommand] private void RemoveIgnored(string r) { _settings.Update(s => s.IgnoredUpdates.Remove(r)); Sync(); }
     [RelayCommand] private void OpenData() => AppState.OpenFolder(_paths.DataRoot);
     [RelayCommand] private void OpenLogs() => AppState.OpenFolder(_paths.Logs);
 

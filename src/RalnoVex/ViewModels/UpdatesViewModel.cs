@@ -194,18 +194,18 @@ public sealed partial class UpdatesViewModel : PageViewModel
         if (outcome.Cancelled) { State.ShowToast(Loc.T("elev.cancelled")); return; }
         if (outcome.Error.Length > 0) { Dialog.Info(Loc.T("upd.result.title"), Loc.T("upd.result.error"), outcome.Error, false); return; }
 
-        var sb2 = new System.Text.StringBuilder();
+        var report = new System.Text.StringBuilder();
         foreach (var it in outcome.Items)
-            sb2.AppendLine($"{(it.Success ? (it.Changed ? "✓" : "•") : "✗")} {it.Candidate.DeviceName}: {Loc.T(it.Message.StartsWith("upd.") ? it.Message : "upd.result.failed")}" +
+            report.AppendLine($"{(it.Success ? (it.Changed ? "✓" : "•") : "✗")} {it.Candidate.DeviceName}: {Loc.T(it.Message.StartsWith("upd.") ? it.Message : "upd.result.failed")}" +
                            (it.Changed ? $" ({it.NewVersion})" : "") + (it.Success ? "" : $" — {it.Message}"));
         if (outcome.RestorePoint is not null)
-            sb2.AppendLine(outcome.RestorePoint.Success ? $"✓ {Loc.T("rp.created")}" : $"✗ {Loc.T("rp.failed")} {outcome.RestorePoint.Message}");
-        if (backup is { Success: true }) sb2.AppendLine($"✓ {Loc.F("upd.backup.saved", backup.Path)}");
+            report.AppendLine(outcome.RestorePoint.Success ? $"✓ {Loc.T("rp.created")}" : $"✗ {Loc.T("rp.failed")} {outcome.RestorePoint.Message}");
+        if (backup is { Success: true }) report.AppendLine($"✓ {Loc.F("upd.backup.saved", backup.Path)}");
         bool reboot = outcome.Items.Any(i => i.Reboot);
         bool allOk = outcome.Items.All(i => i.Success);
         Dialog.Info(Loc.T("upd.result.title"),
             Loc.F("upd.result.summary", outcome.Items.Count(i => i.Success && i.Changed), outcome.Items.Count(i => i.Success && !i.Changed), outcome.Items.Count(i => !i.Success)) +
-            (reboot ? "\n\n" + Loc.T("common.reboot") : ""), sb2.ToString(), allOk);
+            (reboot ? "\n\n" + Loc.T("common.reboot") : ""), report.ToString(), allOk);
         await Check();
     }
 }
