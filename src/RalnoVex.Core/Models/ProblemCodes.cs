@@ -76,5 +76,14 @@ public static class ProblemCodes
         _ => "fix.general",
     };
 
-    public static readonly uint[] Explained = [1, 3, 10, 12, 14, 18, 19, 21, 22, 24, 28, 29, 31, 32, 33, 34, 35, 36, 37, 38, 39, 40, 41, 42, 43, 44, 45, 46, 47, 48, 49, 50, 51, 52, 53, 54, 55, 56, 57];
+    public static readonly uint[] Explained =
+    [
+        NotConfigured, OutOfMemory, FailedStart, NormalConflict, NeedRestart, Reinstall, Registry, WillBeRemoved,
+        Disabled, DevLoaderNotReady, FailedInstall, HardwareDisabled, DriverNotLoaded, DisabledService,
+        TranslationFailed, NoSoftConfig, BiosTable, IrqTranslationFailed, FailedDriverEntry, DriverFailedPriorUnload,
+        DriverFailedLoad, DriverServiceKeyInvalid, LegacyServiceNoDevices, DuplicateDevice, FailedPostStart, Halted,
+        Phantom, SystemShutdown, HeldForEject, DriverBlocked, RegistryTooLarge, SetPropertiesFailed,
+        WaitingOnDependency, UnsignedDriver, UsedByDebugger, DeviceReset, ConsoleLocked, NeedClassConfig,
+        GuestAssignmentFailed,
+    ];
 }

@@ -4,8 +4,8 @@ namespace RalnoVex.Core.Services;
 
 public interface IBackupService
 {
-    IReadOnlyList<RalnoVex.Core.Models.DriverPackage> SelectPackages(Inventory inv, BackupMode mode, IEnumerable<string>? publishedNames = null, IEnumerable<DeviceCategory>? categories = null);
-    Task<BackupRunResult> CreateAsync(Inventory inv, BackupMode mode, IReadOnlyList<RalnoVex.Core.Models.DriverPackage> packages, string destinationRoot, bool zip, IProgress<(string,int,int)>? progress = null, CancellationToken ct = default, bool elevatedAlready = false);
+    IReadOnlyList<DriverPackage> SelectPackages(Inventory inv, BackupMode mode, IEnumerable<string>? publishedNames = null, IEnumerable<DeviceCategory>? categories = null);
+    Task<BackupRunResult> CreateAsync(Inventory inv, BackupMode mode, IReadOnlyList<DriverPackage> packages, string destinationRoot, bool zip, IProgress<(string,int,int)>? progress = null, CancellationToken ct = default, bool elevatedAlready = false);
     List<BackupInfo> ListBackups(string root);
     Task<VerifyReport> VerifyAsync(string backupFolder, CancellationToken ct = default);
     List<string> ApplyRetention(string root, int keep, long maxBytes);
@@ -13,14 +13,14 @@ public interface IBackupService
 
 public interface IDriverStoreManager
 {
-    Task<List<(RalnoVex.Core.Models.DriverPackage Pkg, OpResult Result)>> DeleteAsync(IReadOnlyList<RalnoVex.Core.Models.DriverPackage> packages, IProgress<(int done, int total, string current)>? progress = null, CancellationToken ct = default);
+    Task<List<(DriverPackage Pkg, OpResult Result)>> DeleteAsync(IReadOnlyList<DriverPackage> packages, IProgress<(int done, int total, string current)>? progress = null, CancellationToken ct = default);
     Task<JobResult> AddPackagesAsync(IEnumerable<string> infPaths, bool install, CancellationToken ct = default);
 }
 
 public interface IDriverStoreService
 {
-    Task<List<RalnoVex.Core.Models.DriverPackage>> EnumerateAsync(CancellationToken ct = default);
-    void ResolveSizes(IEnumerable<RalnoVex.Core.Models.DriverPackage> packages, CancellationToken ct = default);
+    Task<List<DriverPackage>> EnumerateAsync(CancellationToken ct = default);
+    void ResolveSizes(IEnumerable<DriverPackage> packages, CancellationToken ct = default);
 }
 
 public interface IHardwareDetectionService

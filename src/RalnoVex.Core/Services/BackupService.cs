@@ -211,8 +211,7 @@ public sealed class BackupService : IBackupService
     public static async Task<string> Sha256Async(string file, CancellationToken ct = default)
     {
         await using var fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, useAsync: true);
-        var bytes = await System.Security.Cryptography.SHA256.HashDataAsync(fs, ct);
-        return Convert.ToHexStringLower(bytes);
+        return Convert.ToHexStringLower(await System.Security.Cryptography.SHA256.HashDataAsync(fs, ct));
     }
 
     private static void CopyTree(string src, string dst, CancellationToken ct)

@@ -194,7 +194,7 @@ public sealed class ElevatedExecutor
                         new[] { "/add-driver", op.Target },
                         ct);
                     return new OpResult {
-                        Success = r.ExitCode is 0 or 259 or 3010, // exact exit codes, not message words
+                        Success = r.ExitCode is 0 or NativeMethods.ERROR_NO_MORE_ITEMS or 3010, // exact exit codes, not message words
                         Code = r.ExitCode, Output = Trim(r.Output + r.Error), RebootRequired = r.ExitCode == 3010,
                     };
                 }
@@ -321,7 +321,7 @@ public sealed class ElevatedExecutor
         // Known codes get a short word in front of the system message; everything else is the system message alone.
         var known = unchecked((uint)code) switch
         {
-            259 => "no-more",
+            NativeMethods.ERROR_NO_MORE_ITEMS => "no-more",
             1223 => "cancelled",
             0xE0000203 => "no-driver",
             0xE000020B => "no-device",

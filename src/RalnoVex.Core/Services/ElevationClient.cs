@@ -101,9 +101,8 @@ public sealed class ElevationClient
         {
             if (!File.Exists(job.ResultFile))
                 return new JobResult { Error = "helper wrote no result" };
-            var res = JsonSerializer.Deserialize<JobResult>(await File.ReadAllTextAsync(job.ResultFile))
-                      ?? new JobResult { Error = "empty result" };
-            return res;
+            return JsonSerializer.Deserialize<JobResult>(await File.ReadAllTextAsync(job.ResultFile))
+                   ?? new JobResult { Error = "empty result" };
         }
         finally
         {

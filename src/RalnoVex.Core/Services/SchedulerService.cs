@@ -7,7 +7,7 @@ public sealed class SchedulerService(ElevationClient elev, IHistoryStore history
 {
     public async Task<bool> TaskExistsAsync()
     {
-        try { var r = await SystemTool.RunAsync("schtasks.exe", ["/Query", "/TN", "WELDEBEX\\RalnoVex Backup"]); return r.ExitCode == 0; }
+        try { var r = await SystemTool.RunAsync("schtasks.exe", ["/Query", "/TN", ElevatedExecutor.TaskName]); return r.ExitCode == 0; }
         catch { return false; }
     }
 

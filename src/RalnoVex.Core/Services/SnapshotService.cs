@@ -27,8 +27,7 @@ public sealed class SnapshotService : ISnapshotService
     public SnapshotInfo Save(Inventory inv, string label)
     {
         var file = Path.Combine(_paths.Snapshots, $"snapshot-{inv.ScannedAt:yyyyMMdd-HHmmss}.json");
-        var json = new SnapshotFile { Label = label, Inventory = inv };
-        File.WriteAllText(file, JsonSerializer.Serialize(json));
+        File.WriteAllText(file, JsonSerializer.Serialize(new SnapshotFile { Label = label, Inventory = inv }));
         _history.Add(HistoryKind.Snapshot, true, "snap.saved", "", "", "", label);
         return new SnapshotInfo(file, inv.ScannedAt, label,
             inv.Devices.Count(d => d.IsPresent), inv.Packages.Count);
