@@ -78,19 +78,19 @@ public sealed partial class StoreViewModel : PageViewModel
         _ = ResolveSizesAsync(inv);
     }
 
-    private bool _sizing;
+    private Inventory? _sizing;
 
     private async Task ResolveSizesAsync(Inventory inv)
     {
-        if (_sizing) return;
-        _sizing = true;
+        if (_sizing == inv) return;
+        _sizing = inv;
         try
         {
             await Task.Run(() => _store.ResolveSizes(inv.Packages));
             foreach (var r in Rows) r.SizeChanged();
             UpdateSummary();
         }
-        catch { } finally { _sizing = false; }
+        catch { } finally { if (_sizing == inv) _sizing = null; }
     }
 
     private void UpdateSummary()
